@@ -61,7 +61,7 @@ internal partial class Module1
     /// _atexit_helper before use.
     /// </summary>
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitend_app_domain;
+    internal static unsafe void** __onexitend_app_domain;
 
     /// <summary>
     /// Raw value of the lock's GCHandle; GetLock rebuilds the handle from it and returns null while
@@ -85,7 +85,59 @@ internal partial class Module1
     internal static uint __exit_list_size_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+    internal static unsafe void** __onexitbegin_app_domain;
+
+    /// <summary>
+    /// Beginning and end of the process-wide exit callback list, both kept in EncodePointer form
+    /// like the per-domain pair, and its capacity in four-byte slots.
+    /// </summary>
+    [FixedAddressValueType]
+    internal static unsafe void** gy;
+
+    [FixedAddressValueType]
+    internal static unsafe void** hc;
+
+    [FixedAddressValueType]
+    internal static uint gz;
+
+    /// <summary>
+    /// Number of domains in which this module has initialized; DomainUnload runs the default-domain
+    /// teardown when it drops back to zero.
+    /// </summary>
+    internal static int gi;
+
+    /// <summary>
+    /// Set once per-process start-up has run.
+    /// </summary>
+    internal static bool gh;
+
+    /// <summary>
+    /// Set when native start-up ran, so that UninitializeDefaultDomain owes the native shutdown.
+    /// </summary>
+    internal static bool gl;
+
+    /// <summary>
+    /// Set once native start-up has run in the process.
+    /// </summary>
+    internal static bool go;
+
+    /// <summary>
+    /// Set once native start-up has finished; IsNativeInitialized reports it.
+    /// </summary>
+    internal static bool gf;
+
+    internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+    /// <summary>
+    /// The reason of the DllMain call in progress; outside DllMain it holds "no reason", uint.MaxValue.
+    /// </summary>
+    internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
+
+    /// <summary>
+    /// The module's static PostDllMain object, made by native start-up.
+    /// </summary>
+    [FixedAddressValueType]
+    internal static PostDllMain postDllMain;
 
     /// <summary>
     /// DecodePointer and EncodePointer are the Windows pointer-encoding pair; the exit list begin
@@ -104,7 +156,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public unsafe static extern void* EncodePointer(void* _Ptr);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _invalid_parameter_noinfo_noreturn();
@@ -117,17 +169,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int NIInterlockedDec(int* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void free(void* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int __CxxQueryExceptionSize();
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
@@ -136,17 +188,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int NIComInternalQueryInterface(void* p0, _NICOM_INTMAP_ENTRY* p1, _GUID* p2, void** p3);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxDetectRethrow(void* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
@@ -155,22 +207,22 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0, uint p1);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void delete(void* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcp140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ThrowLengthError(sbyte* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcp140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ThrowOutOfRange(sbyte* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"msvcp140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void ThrowBadArrayNewLength();
@@ -179,17 +231,17 @@ internal partial class Module1
     /// Used by Allocate, which treats a null return as failure and stops there rather than handing
     /// null back.
     /// </summary>
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* @new(uint p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* memmove(void* p0, void* p1, uint p2);
@@ -198,25 +250,27 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void ReleaseBlock(void* p0, uint p1);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"OLEAUT32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe ushort* SysAllocString(ushort* p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern int AfxIsModuleDll();
 
+    [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.PreserveSig|MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int InternalDllMain(HINSTANCE__* p0, uint p1, void* p2);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe HINSTANCE__* AfxGetInstanceHandleHelper();
 
+    [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.PreserveSig|MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int RawDllMain(HINSTANCE__* p0, uint p1, void* p2);
@@ -225,17 +279,17 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe void* _getFiberPtrId();
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
+    [DllImport(@"KERNEL32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void Sleep(uint p0);
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void abort();
@@ -244,7 +298,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void __security_init_cookie();
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
@@ -266,7 +320,7 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _Init_thread_lock();
 
-    [DllImport(@"", EntryPoint=@"", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
+    [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void terminate();
@@ -828,6 +882,18 @@ internal partial class Module1
             InternalDllMain(*(HINSTANCE__**)((byte*)t + 4), 0u, null);
     }
 
+    /// <summary>
+    /// Destroys the module's PostDllMain object at exit; native start-up registers it before
+    /// DomainUnload, so it runs after the managed teardown.
+    /// </summary>
+    internal unsafe static void DestroyPostDllMain(object A_0, EventArgs A_1)
+    {
+        fixed (PostDllMain* module = &postDllMain)
+        {
+            DestructPostDllMain(module);
+        }
+    }
+
     internal unsafe static PostRawDllMain* ConstructPostRawDllMain(PostRawDllMain* t)
     {
         RawDllMain(null, 1u, null);
@@ -896,6 +962,43 @@ internal partial class Module1
         // Does no work apart from keeping a boxed value alive, and always returns 0.
         GC.KeepAlive((object)int.MaxValue);
         return 0;
+    }
+
+    /// <summary>
+    /// This module has per-process start-up work: the process exit list and the raw DllMain attach.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool ku()
+    {
+        return true;
+    }
+
+    /// <summary>
+    /// This module has native start-up work: its PostDllMain object.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static bool kv()
+    {
+        return true;
+    }
+
+    /// <summary>
+    /// Runs DoNothing in the default domain; this runtime has only the default domain, so the call
+    /// goes straight through.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void ky()
+    {
+        DoNothing(null);
+    }
+
+    /// <summary>
+    /// Runs UninitializeDefaultDomain in the default domain, straight through as ky does.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void lp()
+    {
+        UninitializeDefaultDomain(null);
     }
 
     [SecuritySafeCritical]
@@ -1065,6 +1168,80 @@ internal partial class Module1
         FreeErrorMessage((bm*)support);
     }
 
+    /// <summary>
+    /// The module's start-up, run before any entry point: the LanguageSupport holds the load error
+    /// message for the length of InitializeLanguageSupport.
+    /// </summary>
+    [ModuleInitializer]
+    [SecurityCritical]
+    internal unsafe static void InitializeModule()
+    {
+        var support = new b.LanguageSupport();
+        ConstructLanguageSupport(&support);
+        try
+        {
+            InitializeLanguageSupport(&support);
+        }
+        finally
+        {
+            DestructLanguageSupport(&support);
+        }
+    }
+
+    /// <summary>
+    /// The load steps, each storing the message that its failure reports and marking its progress
+    /// field: the default domain first where NeedsInitialization asks for it, then native,
+    /// per-process and per-domain start-up, and the unload handler; initialized is set last.
+    /// </summary>
+    [DebuggerStepThrough]
+    [SecurityCritical]
+    internal unsafe static void lm(b.LanguageSupport* support)
+    {
+        // This module has no vtables to fix up.
+        initializedVtables = b.Progress.Finished;
+
+        isDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
+        if (NeedsInitialization())
+        {
+            InitializeDefaultAppDomain(support);
+        }
+
+        SetErrorMessage((bm*)support, "The C++ module failed to load during native initialization.\n");
+        initializedNative = b.Progress.Started;
+        if (kv() && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+        {
+            __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
+            fixed (PostDllMain* module = &postDllMain)
+            {
+                ConstructPostDllMain(module);
+            }
+            RegisterUninitializeHandler(new EventHandler(DestroyPostDllMain));
+            __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
+            gf = true;
+            gl = true;
+            go = true;
+        }
+        initializedNative = b.Progress.Finished;
+
+        SetErrorMessage((bm*)support, "The C++ module failed to load during process initialization.\n");
+        initializedPerProcess = b.Progress.Started;
+        if (ku() && !gh)
+        {
+            _initatexit_m();
+            InitializeRawDllMain();
+            gh = true;
+        }
+        initializedPerProcess = b.Progress.Finished;
+
+        SetErrorMessage((bm*)support, "The C++ module failed to load during appdomain initialization.\n");
+        initializedPerAppDomain = b.Progress.Started;
+        _initatexit_app_domain();
+        initializedPerAppDomain = b.Progress.Finished;
+
+        InitializeUninitializer(support);
+        initialized = 1;
+    }
+
     [DebuggerStepThrough]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
@@ -1171,6 +1348,35 @@ internal partial class Module1
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Keeps value in a new GCHandle whose raw value lockHandle holds.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void mb(object value)
+    {
+        lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+    }
+
+    /// <summary>
+    /// Returns the lock object, or null while there is none.
+    /// </summary>
+    [SecurityCritical]
+    internal static object mc()
+    {
+        var lockValue = GetLock();
+        return lockValue == null ? null : ((GCHandle)lockValue).Target;
+    }
+
+    /// <summary>
+    /// Frees the lock's GCHandle and clears lockHandle.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void md()
+    {
+        ((GCHandle)GetLock()).Free();
+        lockHandle = null;
     }
 
     [SecurityCritical]
@@ -1290,7 +1496,7 @@ internal partial class Module1
     /// missing lock, or running out of memory returns -1 with the list unchanged.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static int _atexit_helper(delegate*<void> func, uint* pExitListSize, delegate*<void>** pOnExitEnd, delegate*<void>** pOnExitBegin)
+    internal unsafe static int _atexit_helper(delegate*<void> func, uint* pExitListSize, void*** pOnExitEnd, void*** pOnExitBegin)
     {
         delegate*<void> registered = null;
 
@@ -1303,8 +1509,8 @@ internal partial class Module1
             {
                 try
                 {
-                    delegate*<void>* begin = (delegate*<void>*)DecodePointer(*pOnExitBegin);
-                    delegate*<void>* end = (delegate*<void>*)DecodePointer(*pOnExitEnd);
+                    void** begin = (void**)DecodePointer(*pOnExitBegin);
+                    void** end = (void**)DecodePointer(*pOnExitEnd);
                     // Each slot is four bytes, so usedBytes >> 2 is the number of filled slots;
                     // growth happens once the filled count reaches the capacity.
                     int usedBytes = (int)((byte*)end - (byte*)begin);
@@ -1319,8 +1525,8 @@ internal partial class Module1
                             uint currentBytes = *pExitListSize * 4;
                             uint growBytes = currentBytes < 2048u ? currentBytes : 2048u;
                             IntPtr newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(currentBytes + growBytes)));
-                            end = (delegate*<void>*)((byte*)newBlock.ToPointer() + usedBytes);
-                            begin = (delegate*<void>*)newBlock.ToPointer();
+                            end = (void**)((byte*)newBlock.ToPointer() + usedBytes);
+                            begin = (void**)newBlock.ToPointer();
                             uint listSize = *pExitListSize;
                             uint growCount = 512u < listSize ? 512u : listSize;
                             *pExitListSize = listSize + growCount;
@@ -1331,18 +1537,18 @@ internal partial class Module1
                             // reallocation is attempted; if that one also fails, the outer catch
                             // leaves registered null, so -1 is returned.
                             IntPtr newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*pExitListSize * 4 + 8)));
-                            end = (delegate*<void>*)((byte*)newBlock.ToPointer() + ((byte*)end - (byte*)begin));
-                            begin = (delegate*<void>*)newBlock.ToPointer();
+                            end = (void**)((byte*)newBlock.ToPointer() + ((byte*)end - (byte*)begin));
+                            begin = (void**)newBlock.ToPointer();
                             *pExitListSize = *pExitListSize + 4;
                         }
                     }
-                    *end = func;
+                    *end = (void*)func;
                     end++;
                     // Success is recorded only after func is written, and the new begin and end
                     // pointers are stored back in encoded form.
                     registered = func;
-                    *pOnExitBegin = (delegate*<void>*)EncodePointer(begin);
-                    *pOnExitEnd = (delegate*<void>*)EncodePointer(end);
+                    *pOnExitBegin = (void**)EncodePointer(begin);
+                    *pOnExitEnd = (void**)EncodePointer(end);
                 }
                 catch (OutOfMemoryException)
                 {
@@ -1364,6 +1570,73 @@ internal partial class Module1
         return -1;
     }
 
+    /// <summary>
+    /// Appends func to the process-wide exit list.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static int _atexit_m(delegate*<void> func)
+    {
+        fixed (uint* size = &gz)
+        fixed (void*** end = &hc)
+        fixed (void*** begin = &gy)
+        {
+            return _atexit_helper(func, size, end, begin);
+        }
+    }
+
+    /// <summary>
+    /// Runs the exit list passed by pointer newest first, frees it, and releases the lock
+    /// reference that set it up; a list with no capacity was never set up or has already run.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void _exit_list_helper(uint* pExitListSize, void*** pOnExitEnd, void*** pOnExitBegin)
+    {
+        if (*pExitListSize == 0)
+        {
+            return;
+        }
+        void** begin = (void**)DecodePointer(*pOnExitBegin);
+        void** end = (void**)DecodePointer(*pOnExitEnd);
+        while (end > begin)
+        {
+            end--;
+            ((delegate*<void>)*end)();
+        }
+        Marshal.FreeHGlobal(new IntPtr(begin));
+        *pOnExitBegin = null;
+        *pOnExitEnd = null;
+        *pExitListSize = 0;
+        ReleaseLock();
+    }
+
+    /// <summary>
+    /// Runs the process-wide exit list; UninitializeDefaultDomain calls it.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void _exit_callback()
+    {
+        fixed (uint* size = &gz)
+        fixed (void*** end = &hc)
+        fixed (void*** begin = &gy)
+        {
+            _exit_list_helper(size, end, begin);
+        }
+    }
+
+    /// <summary>
+    /// Runs the per-domain exit list; UninitializeAppDomain calls it.
+    /// </summary>
+    [SecurityCritical]
+    internal unsafe static void _app_exit_callback()
+    {
+        fixed (uint* size = &__exit_list_size_app_domain)
+        fixed (void*** end = &__onexitend_app_domain)
+        fixed (void*** begin = &__onexitbegin_app_domain)
+        {
+            _exit_list_helper(size, end, begin);
+        }
+    }
+
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static int _initatexit_m()
@@ -1376,7 +1649,7 @@ internal partial class Module1
         if (InitializeLock() == lockInitialized)
         {
             var intPtr = Marshal.AllocHGlobal(128);
-            gy = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            gy = (void**)EncodePointer(intPtr.ToPointer());
             hc = gy;
             gz = 32u;
             result = 1;
@@ -1395,7 +1668,7 @@ internal partial class Module1
         if (InitializeLock() == lockInitialized)
         {
             var intPtr = Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitbegin_app_domain = (void**)EncodePointer(intPtr.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
         }
