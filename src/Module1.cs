@@ -858,6 +858,61 @@ internal partial class Module1
     }
 
     /// <summary>
+    /// Makes an item view for a view factory: the instance handle at 8, the name at 12 as the
+    /// std::wstring that GetName reads, the icon at 56 and the weight at 60, then the factory slot
+    /// at 64 holding the factory and an empty host slot at 68.
+    /// </summary>
+    internal unsafe static CmxWpfItemView* ConstructCmxWpfItemView(CmxWpfItemView* t, HINSTANCE__* instance, ushort* name, HICON__* icon, int weight, IViewFactory viewFactory)
+    {
+        *(HINSTANCE__**)((byte*)t + 8) = instance;
+
+        // Up to 7 characters sit in place with a capacity of 7; a longer name gets a buffer of
+        // its length plus the terminating zero, whose pointer is the first field.
+        std.f* nameString = (std.f*)((byte*)t + 12);
+        uint length = 0;
+        while (name[length] != 0)
+        {
+            length++;
+        }
+        uint capacity = 7u;
+        ushort* buffer = (ushort*)nameString;
+        if (capacity < length)
+        {
+            capacity = length;
+            buffer = (ushort*)Allocate(capacity + 1, 2, true);
+            *(ushort**)nameString = buffer;
+        }
+        Buffer.MemoryCopy(name, buffer, (capacity + 1) * 2, length * 2);
+        buffer[length] = 0;
+        *(uint*)((byte*)nameString + 16) = length;
+        *(uint*)((byte*)nameString + 20) = capacity;
+
+        *(HICON__**)((byte*)t + 56) = icon;
+        *(int*)((byte*)t + 60) = weight;
+        SetViewFactory(InitViewFactory((bk*)((byte*)t + 64)), viewFactory);
+        InitViewHost((bj*)((byte*)t + 68));
+        return t;
+    }
+
+    /// <summary>
+    /// Frees the host and factory slots, and destroys the name as a std::wstring does, handing a
+    /// heap buffer back with the count and size that ConstructCmxWpfItemView allocated it with.
+    /// </summary>
+    internal unsafe static void DestructCmxWpfItemView(CmxWpfItemView* t)
+    {
+        FreeViewHost((bj*)((byte*)t + 68));
+        FreeViewFactory((bk*)((byte*)t + 64));
+        std.f* nameString = (std.f*)((byte*)t + 12);
+        uint capacity = *(uint*)((byte*)nameString + 20);
+        if (8u <= capacity)
+        {
+            Deallocate(*(void**)nameString, capacity + 1, 2);
+        }
+        DestroyStringValue((std.g*)nameString);
+        DestroyBuffer((std.h._Bxty*)nameString);
+    }
+
+    /// <summary>
     /// Stores the AfxIsModuleDll result at offset 0 and the instance handle at offset 4; only a
     /// nonzero result triggers the attach call with reason 1.
     /// </summary>
