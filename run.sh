@@ -30,7 +30,7 @@ case "${1:-}" in
     ;;
   example)
     shift
-    dotnet build example/Example.csproj -v quiet -nologo
+    built=$(dotnet build example/Example.csproj -v quiet -nologo 2>&1) || { echo "$built"; exit 1; }
     mono example/bin/Debug/net48/Example.exe "$@"
     ;;
   *)
