@@ -1,7 +1,7 @@
 /*
  * The native types that Module1 reaches through pointers, declared as the opaque structs that the
- * native side defines, with the x86 sizes the code implies, and namespace b: the C++ runtime's
- * start-up types.
+ * native side defines, with the x86 sizes the code implies; namespace b, the C++ runtime's
+ * start-up types; and the ModuleInitializer attribute, which net48 lacks.
  */
 using System;
 using System.Collections.Generic;
