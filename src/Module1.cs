@@ -520,7 +520,7 @@ internal partial class Module1
         {
             // decorate the exception here
             var exceptionType = ex.GetType();
-            Marshal.StringToBSTR(exceptionType.Name);
+            Marshal.FreeBSTR(Marshal.StringToBSTR(exceptionType.Name));
             var exceptionMessage = ex.ToString();
             // The full ToString text, including the stack trace, goes to the caller as a BSTR,
             // which the caller then owns.
@@ -1588,10 +1588,10 @@ internal partial class Module1
                         }
                         catch (OutOfMemoryException)
                         {
-                            // If that reallocation throws OutOfMemoryException, a smaller
+                            // If that reallocation throws OutOfMemoryException, a smaller four-slot
                             // reallocation is attempted; if that one also fails, the outer catch
                             // leaves registered null, so -1 is returned.
-                            IntPtr newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*pExitListSize * 4 + 8)));
+                            IntPtr newBlock = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*pExitListSize * 4 + 16)));
                             end = (void**)((byte*)newBlock.ToPointer() + ((byte*)end - (byte*)begin));
                             begin = (void**)newBlock.ToPointer();
                             *pExitListSize = *pExitListSize + 4;
