@@ -92,13 +92,13 @@ internal partial class Module1
     /// like the per-domain pair, and its capacity in four-byte slots.
     /// </summary>
     [FixedAddressValueType]
-    internal static unsafe void** gy;
+    internal static unsafe void** __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal static unsafe void** hc;
+    internal static unsafe void** __onexitend_m;
 
     [FixedAddressValueType]
-    internal static uint gz;
+    internal static uint __exit_list_size;
 
     /// <summary>
     /// Number of domains in which this module has initialized; DomainUnload runs the default-domain
@@ -1631,9 +1631,9 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static int _atexit_m(delegate*<void> func)
     {
-        fixed (uint* size = &gz)
-        fixed (void*** end = &hc)
-        fixed (void*** begin = &gy)
+        fixed (uint* size = &__exit_list_size)
+        fixed (void*** end = &__onexitend_m)
+        fixed (void*** begin = &__onexitbegin_m)
         {
             return _atexit_helper(func, size, end, begin);
         }
@@ -1670,9 +1670,9 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static void _exit_callback()
     {
-        fixed (uint* size = &gz)
-        fixed (void*** end = &hc)
-        fixed (void*** begin = &gy)
+        fixed (uint* size = &__exit_list_size)
+        fixed (void*** end = &__onexitend_m)
+        fixed (void*** begin = &__onexitbegin_m)
         {
             _exit_list_helper(size, end, begin);
         }
@@ -1697,16 +1697,16 @@ internal partial class Module1
     internal unsafe static int _initatexit_m()
     {
         // Sets up the process-wide list: a 128-byte block holding 32 four-byte slots, stored
-        // encoded in gy, with hc set equal to it so the list starts empty, and gz holding the
-        // capacity of 32; returns 0 if no lock exists.
+        // encoded in __onexitbegin_m, with __onexitend_m set equal to it so the list starts empty,
+        // and __exit_list_size holding the capacity of 32; returns 0 if no lock exists.
         var lockInitialized = true;
         var result = 0;
         if (InitializeLock() == lockInitialized)
         {
             var intPtr = Marshal.AllocHGlobal(128);
-            gy = (void**)EncodePointer(intPtr.ToPointer());
-            hc = gy;
-            gz = 32u;
+            __onexitbegin_m = (void**)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
 

@@ -40,7 +40,7 @@ public class ModuleTests
         Assert.Equal(b.Progress.Finished, Module1.initializedPerProcess);
         Assert.Equal(b.Progress.Finished, Module1.initializedPerAppDomain);
         Assert.True(Module1.IsLockCreated());
-        Assert.Equal(32u, Module1.gz);
+        Assert.Equal(32u, Module1.__exit_list_size);
         Assert.Equal(32u, Module1.__exit_list_size_app_domain);
         Assert.Equal(__scrt_native_startup_state.initialized, Module1.__scrt_current_native_startup_state);
     }
