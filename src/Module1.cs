@@ -71,8 +71,8 @@ internal partial class Module1
     internal static unsafe void* lockHandle;
 
     /// <summary>
-    /// Number of InitializeLock calls not yet matched by ReleaseLock; md runs when it drops back to
-    /// zero.
+    /// Number of InitializeLock calls not yet matched by ReleaseLock; FreeLock runs when it drops
+    /// back to zero.
     /// </summary>
     [FixedAddressValueType]
     internal static int lockCount;
@@ -104,27 +104,27 @@ internal partial class Module1
     /// Number of domains in which this module has initialized; DomainUnload runs the default-domain
     /// teardown when it drops back to zero.
     /// </summary>
-    internal static int gi;
+    internal static int initializedDomainCount;
 
     /// <summary>
     /// Set once per-process start-up has run.
     /// </summary>
-    internal static bool gh;
+    internal static bool perProcessInitialized;
 
     /// <summary>
     /// Set when native start-up ran, so that UninitializeDefaultDomain owes the native shutdown.
     /// </summary>
-    internal static bool gl;
+    internal static bool nativeShutdownPending;
 
     /// <summary>
     /// Set once native start-up has run in the process.
     /// </summary>
-    internal static bool go;
+    internal static bool nativeStartupDone;
 
     /// <summary>
     /// Set once native start-up has finished; IsNativeInitialized reports it.
     /// </summary>
-    internal static bool gf;
+    internal static bool isNativeInitialized;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
@@ -1023,7 +1023,7 @@ internal partial class Module1
     /// This module has per-process start-up work: the process exit list and the raw DllMain attach.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool ku()
+    internal static bool HasPerProcessInitialization()
     {
         return true;
     }
@@ -1032,7 +1032,7 @@ internal partial class Module1
     /// This module has native start-up work: its PostDllMain object.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool kv()
+    internal static bool HasNativeInitialization()
     {
         return true;
     }
@@ -1042,16 +1042,17 @@ internal partial class Module1
     /// goes straight through.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void ky()
+    internal unsafe static void CallDoNothingInDefaultDomain()
     {
         DoNothing(null);
     }
 
     /// <summary>
-    /// Runs UninitializeDefaultDomain in the default domain, straight through as ky does.
+    /// Runs UninitializeDefaultDomain in the default domain, straight through as
+    /// CallDoNothingInDefaultDomain does.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void lp()
+    internal unsafe static void CallUninitializeDefaultDomain()
     {
         UninitializeDefaultDomain(null);
     }
@@ -1060,9 +1061,10 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // True when ku() holds and gh is false, or when kv() holds, go is false and the native
-        // start-up state is still uninitialized.
-        if ((ku() && !gh) || (kv() && !go && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
+        // True when HasPerProcessInitialization() holds and perProcessInitialized is false, or when
+        // HasNativeInitialization() holds, nativeStartupDone is false and the native start-up state
+        // is still uninitialized.
+        if ((HasPerProcessInitialization() && !perProcessInitialized) || (HasNativeInitialization() && !nativeStartupDone && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
         {
             return true;
         }
@@ -1072,7 +1074,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeInitialized()
     {
-        return gf;
+        return isNativeInitialized;
     }
 
     internal static void ResetInitialized()
@@ -1113,10 +1115,11 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* support)
     {
-        // The message is stored before ky runs, so if ky throws, GetErrorMessage returns this text
-        // to whatever reports the failure.
+        // The message is stored before CallDoNothingInDefaultDomain runs, so if
+        // CallDoNothingInDefaultDomain throws, GetErrorMessage returns this text to whatever
+        // reports the failure.
         SetErrorMessage((bm*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        ky();
+        CallDoNothingInDefaultDomain();
     }
 
     [SecurityCritical]
@@ -1136,23 +1139,24 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Runs _exit_callback and clears gh and go; _cexit runs and the native start-up state resets
-    /// only when gl was set, and gl is then cleared.
+    /// Runs _exit_callback and clears perProcessInitialized and nativeStartupDone; _cexit runs and
+    /// the native start-up state resets only when nativeShutdownPending was set, and
+    /// nativeShutdownPending is then cleared.
     /// </summary>
     [SecurityCritical]
     internal unsafe static int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
 
-        gh = false;
+        perProcessInitialized = false;
 
-        if (gl)
+        if (nativeShutdownPending)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            gl = false;
+            nativeShutdownPending = false;
         }
-        go = false;
+        nativeStartupDone = false;
 
         return 0;
     }
@@ -1166,21 +1170,23 @@ internal partial class Module1
         // uninitialized to 1; later unload events skip it.
         if (initialized != 0 && Interlocked.Exchange(ref uninitialized, 1) == 0)
         {
-            // The decrement happens before the exit callbacks run, but lp is called only after
-            // them, and only when gi reaches zero.
-            bool isLastAssemblyInDomain = Interlocked.Decrement(ref gi) == 0;
+            // The decrement happens before the exit callbacks run, but
+            // CallUninitializeDefaultDomain is called only after them, and only when
+            // initializedDomainCount reaches zero.
+            bool isLastAssemblyInDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             UninitializeAppDomain();
 
             if (isLastAssemblyInDomain)
             {
-                lp();
+                CallUninitializeDefaultDomain();
             }
         }
     }
 
     /// <summary>
-    /// Reverses the gi increment from InitializeLanguageSupport after a failed load; any error
-    /// raised here is wrapped together with the original exception into one nested load exception.
+    /// Reverses the initializedDomainCount increment from InitializeLanguageSupport after a failed
+    /// load; any error raised here is wrapped together with the original exception into one nested
+    /// load exception.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [DebuggerStepThrough]
@@ -1189,11 +1195,11 @@ internal partial class Module1
     {
         try
         {
-            var isLastAssemblyInDomain = Interlocked.Decrement(ref gi) == 0;
+            var isLastAssemblyInDomain = Interlocked.Decrement(ref initializedDomainCount) == 0;
             UninitializeAppDomain();
             if (isLastAssemblyInDomain)
             {
-                lp();
+                CallUninitializeDefaultDomain();
             }
         }
         catch (Exception nestedException)
@@ -1250,7 +1256,7 @@ internal partial class Module1
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void lm(b.LanguageSupport* support)
+    internal unsafe static void RunLoadSteps(b.LanguageSupport* support)
     {
         // This module has no vtables to fix up.
         initializedVtables = b.Progress.Finished;
@@ -1263,7 +1269,7 @@ internal partial class Module1
 
         SetErrorMessage((bm*)support, "The C++ module failed to load during native initialization.\n");
         initializedNative = b.Progress.Started;
-        if (kv() && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
+        if (HasNativeInitialization() && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized)
         {
             __scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
             fixed (PostDllMain* module = &postDllMain)
@@ -1272,19 +1278,19 @@ internal partial class Module1
             }
             RegisterUninitializeHandler(new EventHandler(DestroyPostDllMain));
             __scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-            gf = true;
-            gl = true;
-            go = true;
+            isNativeInitialized = true;
+            nativeShutdownPending = true;
+            nativeStartupDone = true;
         }
         initializedNative = b.Progress.Finished;
 
         SetErrorMessage((bm*)support, "The C++ module failed to load during process initialization.\n");
         initializedPerProcess = b.Progress.Started;
-        if (ku() && !gh)
+        if (HasPerProcessInitialization() && !perProcessInitialized)
         {
             _initatexit_m();
             InitializeRawDllMain();
-            gh = true;
+            perProcessInitialized = true;
         }
         initializedPerProcess = b.Progress.Finished;
 
@@ -1302,8 +1308,8 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void InitializeLanguageSupport(b.LanguageSupport* support)
     {
-        // Records whether gi has been incremented, so that on failure Cleanup undoes only an
-        // increment that actually happened.
+        // Records whether initializedDomainCount has been incremented, so that on failure Cleanup
+        // undoes only an increment that actually happened.
         bool initializationStepCompleted = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -1318,13 +1324,13 @@ internal partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref gi);
+                Interlocked.Increment(ref initializedDomainCount);
                 initializationStepCompleted = true;
             }
 
-            // If lm throws, the catch reports whatever message was stored last, which is this
-            // generic text unless a later step replaced it.
-            lm(support);
+            // If RunLoadSteps throws, the catch reports whatever message was stored last, which is
+            // this generic text unless a later step replaced it.
+            RunLoadSteps(support);
         }
         catch (Exception initException)
         {
@@ -1409,7 +1415,7 @@ internal partial class Module1
     /// Keeps value in a new GCHandle whose raw value lockHandle holds.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void mb(object value)
+    internal unsafe static void AllocateLockHandle(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
@@ -1418,7 +1424,7 @@ internal partial class Module1
     /// Returns the lock object, or null while there is none.
     /// </summary>
     [SecurityCritical]
-    internal static object mc()
+    internal static object GetLockObject()
     {
         var lockValue = GetLock();
         return lockValue == null ? null : ((GCHandle)lockValue).Target;
@@ -1428,7 +1434,7 @@ internal partial class Module1
     /// Frees the lock's GCHandle and clears lockHandle.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void md()
+    internal unsafe static void FreeLock()
     {
         ((GCHandle)GetLock()).Free();
         lockHandle = null;
@@ -1438,9 +1444,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static void SetLock(object value)
     {
-        // Clears the stored raw handle before passing the new lock object to mb.
+        // Clears the stored raw handle before passing the new lock object to AllocateLockHandle.
         lockHandle = null;
-        mb(value);
+        AllocateLockHandle(value);
     }
 
     [DebuggerStepThrough]
@@ -1448,7 +1454,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsLockCreated()
     {
-        return mc() != null;
+        return GetLockObject() != null;
     }
 
     /// <summary>
@@ -1471,11 +1477,11 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void RemoveLockReference()
     {
-        // When the last reference goes away, md runs; the count is not guarded against dropping
-        // below zero.
+        // When the last reference goes away, FreeLock runs; the count is not guarded against
+        // dropping below zero.
         if ((--lockCount) == 0)
         {
-            md();
+            FreeLock();
         }
     }
 
@@ -1483,14 +1489,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(mc());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(mc());
+        Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
