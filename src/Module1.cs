@@ -210,7 +210,7 @@ internal partial class Module1
     [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void delete(void* p0);
+    internal static extern unsafe void delete(void* block);
 
     [DllImport(@"msvcp140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -234,7 +234,7 @@ internal partial class Module1
     [DllImport(@"ucrtbase.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* @new(uint p0);
+    internal static extern unsafe void* @new(uint size);
 
     [DllImport(@"vcruntime140.dll", CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -253,7 +253,7 @@ internal partial class Module1
     [DllImport(@"OLEAUT32.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe ushort* SysAllocString(ushort* p0);
+    internal static extern unsafe ushort* SysAllocString(ushort* text);
 
     [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -263,7 +263,7 @@ internal partial class Module1
     [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.PreserveSig|MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int InternalDllMain(HINSTANCE__* p0, uint p1, void* p2);
+    internal static extern unsafe int InternalDllMain(HINSTANCE__* instance, uint reason, void* reserved);
 
     [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -273,7 +273,7 @@ internal partial class Module1
     [DllImport(@"mfc140u.dll", CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.PreserveSig|MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int RawDllMain(HINSTANCE__* p0, uint p1, void* p2);
+    internal static extern unsafe int RawDllMain(HINSTANCE__* instance, uint reason, void* reserved);
 
     [MethodImpl(MethodImplOptions.PreserveSig|MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
@@ -941,7 +941,7 @@ internal partial class Module1
     /// Destroys the module's PostDllMain object at exit; native start-up registers it before
     /// DomainUnload, so it runs after the managed teardown.
     /// </summary>
-    internal unsafe static void DestroyPostDllMain(object A_0, EventArgs A_1)
+    internal unsafe static void DestroyPostDllMain(object source, EventArgs arguments)
     {
         fixed (PostDllMain* module = &postDllMain)
         {
@@ -1164,7 +1164,7 @@ internal partial class Module1
     [SecurityCritical]
     [PrePrepareMethod]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static void DomainUnload(object A_0, EventArgs A_1)
+    internal static void DomainUnload(object source, EventArgs arguments)
     {
         // Teardown runs only if initialization happened and this is the first call to swap
         // uninitialized to 1; later unload events skip it.
