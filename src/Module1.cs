@@ -9,7 +9,6 @@
  * reference-counted lock, and encoded exit-callback lists grown by _atexit_helper.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -404,7 +403,7 @@ internal partial class Module1
                 _invalid_parameter_noinfo_noreturn();
             }
             void* block = *((void**)_Ptr - 1);
-            if (!((nuint)block < (nuint)_Ptr))
+            if ((nuint)block >= (nuint)_Ptr)
             {
                 _invalid_parameter_noinfo_noreturn();
             }
@@ -485,10 +484,9 @@ internal partial class Module1
                 args[i] = new string((char*)arguments[i]);
             }
             // create the dialog
-            xamlDialog = null;
             try
             {
-                xamlDialog = dialogFactory.CreateWpfDialog((IEnumerable<string>)args);
+                xamlDialog = dialogFactory.CreateWpfDialog(args);
             }
             // factories are supposed to throw an ArgumentException when the the
             // caller passed incorrect arguments.
@@ -918,7 +916,6 @@ internal partial class Module1
     /// </summary>
     internal unsafe static PostDllMain* ConstructPostDllMain(PostDllMain* t)
     {
-        *(int*)t = 0;
         *(int*)t = AfxIsModuleDll();
         HINSTANCE__* instance = AfxGetInstanceHandleHelper();
         *(HINSTANCE__**)((byte*)t + 4) = instance;
@@ -1015,7 +1012,7 @@ internal partial class Module1
     internal unsafe static int DoNothing(void* cookie)
     {
         // Does no work apart from keeping a boxed value alive, and always returns 0.
-        GC.KeepAlive((object)int.MaxValue);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -1064,11 +1061,7 @@ internal partial class Module1
         // True when HasPerProcessInitialization() holds and perProcessInitialized is false, or when
         // HasNativeInitialization() holds, nativeStartupDone is false and the native start-up state
         // is still uninitialized.
-        if ((HasPerProcessInitialization() && !perProcessInitialized) || (HasNativeInitialization() && !nativeStartupDone && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
-        {
-            return true;
-        }
-        return false;
+        return (HasPerProcessInitialization() && !perProcessInitialized) || (HasNativeInitialization() && !nativeStartupDone && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1350,7 +1343,7 @@ internal partial class Module1
                 Cleanup(support, null);
             }
 
-            ThrowModuleLoadException(GetErrorMessage((bm*)support), (Exception)null);
+            ThrowModuleLoadException(GetErrorMessage((bm*)support), null);
         }
     }
 
@@ -1705,9 +1698,8 @@ internal partial class Module1
         // Sets up the process-wide list: a 128-byte block holding 32 four-byte slots, stored
         // encoded in __onexitbegin_m, with __onexitend_m set equal to it so the list starts empty,
         // and __exit_list_size holding the capacity of 32; returns 0 if no lock exists.
-        var lockInitialized = true;
         var result = 0;
-        if (InitializeLock() == lockInitialized)
+        if (InitializeLock())
         {
             var intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_m = (void**)EncodePointer(intPtr.ToPointer());
@@ -1725,8 +1717,7 @@ internal partial class Module1
     {
         // Sets up the per-domain list the same way, but returns 1 even when the lock could not be
         // created and no block was allocated.
-        var lockInitialized = true;
-        if (InitializeLock() == lockInitialized)
+        if (InitializeLock())
         {
             var intPtr = Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (void**)EncodePointer(intPtr.ToPointer());
