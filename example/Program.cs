@@ -53,7 +53,7 @@ internal static class Program
 
         // The host's own window, under which the view is created; no real window exists here.
         var parent = (HWND__*)0x10000;
-        var view = (CmxWpfItemView*)Marshal.AllocHGlobal(72);
+        var view = (CmxWpfItemView*)Marshal.AllocHGlobal(sizeof(CmxWpfItemView));
         fixed (char* text = name)
         {
             Module1.ConstructCmxWpfItemView(view, (HINSTANCE__*)0x400000, (ushort*)text, (HICON__*)icon, weight, new ExampleViewFactory());

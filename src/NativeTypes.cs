@@ -74,12 +74,8 @@ internal enum __scrt_native_startup_state
     initialized
 }
 
-/// <summary>
-/// A GCHandle slot, one raw handle, like bj, bk and bm.
-/// </summary>
-internal unsafe struct e
+internal struct e
 {
-    internal void* handle;
 }
 
 /// <summary>

@@ -15,7 +15,7 @@ public class ItemViewTests
 
     private static unsafe CmxWpfItemView* MakeView(string name, IViewFactory viewFactory)
     {
-        var view = (CmxWpfItemView*)Marshal.AllocHGlobal(72);
+        var view = (CmxWpfItemView*)Marshal.AllocHGlobal(sizeof(CmxWpfItemView));
         fixed (char* text = name)
         {
             return Module1.ConstructCmxWpfItemView(view, (HINSTANCE__*)0x400000, (ushort*)text, (HICON__*)0x1234, 42, viewFactory);
