@@ -488,7 +488,7 @@ internal partial class Module1
             {
                 xamlDialog = dialogFactory.CreateWpfDialog(args);
             }
-            // factories are supposed to throw an ArgumentException when the the
+            // factories are supposed to throw an ArgumentException when the
             // caller passed incorrect arguments.
             catch (ArgumentException)
             {
